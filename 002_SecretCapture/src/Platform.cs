@@ -17,7 +17,7 @@ namespace SecretCapture {
  internal sealed class HotkeyWindow:NativeWindow,IDisposable{
   internal event Action Pressed;private readonly Keys key;
   internal HotkeyWindow():this(Keys.S){}
-  internal HotkeyWindow(Keys shortcut){key=shortcut;CreateHandle(new CreateParams{Caption="SecretCapture.Hotkey",Parent=new IntPtr(-3)});}
+  internal HotkeyWindow(Keys shortcut){key=shortcut;CreateHandle(new CreateParams{Caption="SecretCapture.Hotkey"});}
   /// <summary>
   /// Once registered, further calls return true at once. On failure the Win32 error code stays in
   /// Error for the caller to report.
@@ -29,7 +29,7 @@ namespace SecretCapture {
   /// handler.
   /// </summary>
   protected override void WndProc(ref Message m){const int HOTKEY=786;if(m.Msg==HOTKEY&&m.WParam.ToInt32()==1&&Pressed!=null)Pressed();base.WndProc(ref m);}
-  public void Dispose(){if(Registered)Native.UnregisterHotKey(Handle,1);Registered=false;DestroyHandle();}
+  public void Dispose(){if(Registered)Native.UnregisterHotKey(Handle,1);Registered=false;ReleaseHandle();}
  }
  internal static class CaptureImage{
   /// <summary>

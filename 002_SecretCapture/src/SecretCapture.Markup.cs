@@ -136,7 +136,7 @@ namespace SecretCapture {
             // Clicks in the letterbox outside the image are ignored.
             if (!ImagePoint(e.Location, false, out p)) return;
             if (Tool == DrawingTool.Eyedropper) { Ink = Sample(p); if (ColorPicked != null) ColorPicked(Ink); return; }
-            if (Tool == DrawingTool.None) return;
+            if (Tool == DrawingTool.View) return;
             start = p;
             pending = new Annotation { Tool = Tool, Color = Ink, Width = LineWidth, Fill = Fill };
             // Capturing the mouse keeps move and up events arriving when the pointer leaves the
