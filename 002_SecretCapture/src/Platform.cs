@@ -48,7 +48,7 @@ namespace SecretCapture {
   /// The true argument keeps the data on the clipboard after exit. Setting it is retried up to 12
   /// times, 75 ms apart, while another process holds the clipboard.
   /// </summary>
-  internal static void Copy(Bitmap image){var data=new DataObject();data.SetData(DataFormats.Bitmap,true,image);Clipboard.SetDataObject(data,true,12,75);}
+  internal static void Copy(Bitmap image){var data=new DataObject();data.SetData(DataFormats.Bitmap,true,image.Clone());Clipboard.SetDataObject(data,true,12,75);}
   /// <summary>
   /// Encodes into a uniquely named temp file in the target folder, so the final Replace or Move
   /// stays on one volume. An existing file is only swapped once a complete image exists. The
