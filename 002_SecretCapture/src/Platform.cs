@@ -154,7 +154,6 @@ namespace SecretCapture {
   }
   protected override void OnMouseDown(MouseEventArgs e){
    base.OnMouseDown(e);
-   if(e.Button==MouseButtons.Right){DialogResult=DialogResult.Cancel;Close();return;}
    // After nudging, the start point comes from the real cursor, not e.Location. Capture keeps
    // mouse events arriving if the cursor leaves the form.
    if(e.Button==MouseButtons.Left){start=current=keyboardAdjusted?Clamp(PointToClient(Cursor.Position)):e.Location;dragging=true;Capture=true;hintText="0 × 0 px   ·   방향키 1px 조정 · Esc 취소";magnifier.Track(current,true,Size.Empty);Invalidate(hintBounds);}
@@ -165,6 +164,7 @@ namespace SecretCapture {
   /// </summary>
   protected override void OnMouseMove(MouseEventArgs e){base.OnMouseMove(e);if(keyboardAdjusted&&e.Location!=PointToClient(Cursor.Position))return;UpdatePosition(e.Location);}
   protected override void OnMouseUp(MouseEventArgs e){base.OnMouseUp(e);
+   if(e.Button==MouseButtons.Right){DialogResult=DialogResult.Cancel;Close();return;}
    if(e.Button!=MouseButtons.Left||!dragging)return;
    UpdatePosition(keyboardAdjusted?Clamp(PointToClient(Cursor.Position)):e.Location);
    Selected=CaptureImage.Selection(start,current,desktop.Size);

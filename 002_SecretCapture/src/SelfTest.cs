@@ -43,7 +43,8 @@ namespace SecretCapture {
   static void MoveTo(Point p) { Cursor.Position=p; Wait(150); }
   static void Drag(Point a,Point b) { MoveTo(a); Press(2); MoveTo(new Point((a.X+b.X)/2,(a.Y+b.Y)/2)); MoveTo(b); Press(4); }
   static void Click(Control c) { MoveTo(c.PointToScreen(new Point(c.Width/2,c.Height/2))); Press(2); Press(4); }
-  static void Key(string keys) { using(var p=Process.Start(new ProcessStartInfo("xdotool","key "+keys){UseShellExecute=false})) p.WaitForExit(); }
+  static void Xdotool(string command) { using(var p=Process.Start(new ProcessStartInfo("xdotool",command){UseShellExecute=false})) p.WaitForExit(); }
+  static void Key(string keys) { Xdotool("key "+keys); }
   static T Open<T>() where T:Form { return Application.OpenForms.OfType<T>().FirstOrDefault(f=>f.Visible); }
   static T Find<T>(Control parent,string text) where T:Control {
    foreach(Control child in parent.Controls) { var t=child as T; if(t!=null&&(text==null||t.Text.StartsWith(text))) return t; t=Find<T>(child,text); if(t!=null) return t; } return null;
@@ -123,8 +124,12 @@ namespace SecretCapture {
      When(()=>Open<SelectionOverlay>()!=null,()=>Drag(new Point(190,170),new Point(70,90)));
      Key("ctrl+shift+s"); bool copied=Until(()=>Held()!=null); Wait(500); check(copied&&Open<PreviewForm>()==null,"with 캡처 후 창 출력 off a capture opens no preview");
      Find<CheckBox>(settings,"캡처 후 창 출력").Checked=true; var before=Held();
-     When(()=>Open<SelectionOverlay>()!=null,()=>Drag(new Point(70,90),new Point(190,170)));
-     Key("ctrl+shift+s"); check(Until(()=>Open<PreviewForm>()!=null&&Held()!=before),"Ctrl+Shift+S and a drag open the preview");
+     // The click is given where no window of the program lies once the overlay is gone.
+     bool opened=false; When(()=>Open<SelectionOverlay>()!=null,()=>{ opened=true; Xdotool("mousemove 1270 1010 click 3"); });
+     Key("ctrl+shift+s"); check(Until(()=>opened&&Open<SelectionOverlay>()==null)&&Held()==before&&Open<PreviewForm>()==null,"a right click cancels the capture");
+     // An overlay the drag leaves open is closed, so the check fails instead of waiting on it.
+     When(()=>Open<SelectionOverlay>()!=null,()=>{ Drag(new Point(70,90),new Point(190,170)); if(Open<SelectionOverlay>()!=null) Open<SelectionOverlay>().Close(); });
+     Key("ctrl+shift+s"); check(Until(()=>Open<PreviewForm>()!=null&&Held()!=before),"after a right-click cancel, Ctrl+Shift+S and a drag open the preview");
      var preview=Open<PreviewForm>(); var canvas=Find<AnnotationEditor>(preview,null).Canvas; var crop=new Rectangle(30,50,120,80);
      check(Diff(Held(),pattern,crop)==0&&Diff(canvas.Source,pattern,crop)==0,"the clipboard and the preview hold exactly the dragged pixels");
      var b=canvas.ImageBounds; Drag(canvas.PointToScreen(Point.Round(new PointF(b.X+b.Width/5,b.Y+b.Height/4))),canvas.PointToScreen(Point.Round(new PointF(b.X+b.Width*3/5,b.Y+b.Height*3/4))));
