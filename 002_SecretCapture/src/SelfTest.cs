@@ -128,7 +128,7 @@ namespace SecretCapture {
      bool opened=false; When(()=>Open<SelectionOverlay>()!=null,()=>{ opened=true; Xdotool("mousemove 1270 1010 click 3"); });
      Key("ctrl+shift+s"); check(Until(()=>opened&&Open<SelectionOverlay>()==null)&&Held()==before&&Open<PreviewForm>()==null,"a right click cancels the capture");
      // An overlay the drag leaves open is closed, so the check fails instead of waiting on it.
-     When(()=>Open<SelectionOverlay>()!=null,()=>{ Drag(new Point(70,90),new Point(190,170)); if(Open<SelectionOverlay>()!=null) Open<SelectionOverlay>().Close(); });
+     When(()=>Open<SelectionOverlay>()!=null,()=>{ Drag(new Point(70,90),new Point(190,170)); Open<SelectionOverlay>()?.Close(); });
      Key("ctrl+shift+s"); check(Until(()=>Open<PreviewForm>()!=null&&Held()!=before),"after a right-click cancel, Ctrl+Shift+S and a drag open the preview");
      var preview=Open<PreviewForm>(); var canvas=Find<AnnotationEditor>(preview,null).Canvas; var crop=new Rectangle(30,50,120,80);
      check(Diff(Held(),pattern,crop)==0&&Diff(canvas.Source,pattern,crop)==0,"the clipboard and the preview hold exactly the dragged pixels");
