@@ -7,7 +7,7 @@ bash stubs/build || exit 1
 dotnet build -nologo -v q 001_SecretCapture/Setup.csproj || exit 1
 out=$(mktemp -d); export HOME="$out/home"; mkdir -p "$HOME"
 export TEST_OUT="$out" SC_EXE="$top/002_SecretCapture/bin/Debug/net48/SecretCapture.exe" SETUP_EXE="$top/001_SecretCapture/bin/Debug/net48/Setup.exe"
-Xvfb -displayfd 5 -screen 0 1280x1024x24 -nolisten tcp 5>"$out/display" >/dev/null 2>&1 & xvfb=$!
+Xvfb -displayfd 5 -screen 0 1280x1024x24 -nolisten tcp -noreset 5>"$out/display" >/dev/null 2>&1 & xvfb=$!
 until [ -s "$out/display" ]; do sleep .2; done; export DISPLAY=:$(cat "$out/display")
 passed=0; failed=0
 # Runs one harness switch and counts the PASS and FAIL lines of its results file; a file that does
