@@ -67,6 +67,10 @@ namespace SecretCapture {
   private readonly Pen border=new Pen(Color.FromArgb(83,158,255),2F);
   private readonly Brush hintBrush=new SolidBrush(Color.FromArgb(25,36,52));
   private string hintText="드래그하여 영역 선택 · 방향키 1px 조정 · Esc / 오른쪽 클릭 취소";
+  /// <summary>
+  /// The hint of the overlay's mode, shown again after a click without a drag.
+  /// </summary>
+  private readonly string idleHint;
   private readonly CaptureCursor captureCursor=new CaptureCursor();
   [DllImport("gdi32.dll")]private static extern IntPtr CreateRectRgn(int left,int top,int right,int bottom);
   [DllImport("gdi32.dll")]private static extern bool DeleteObject(IntPtr handle);
@@ -90,7 +94,7 @@ namespace SecretCapture {
   /// are snapshot pixels. The Opaque style together with the empty OnPaintBackground leaves every
   /// pixel to Render.
   /// </summary>
-  internal SelectionOverlay(Bitmap image,Rectangle bounds,bool scrolling){if(scrolling)hintText="스크롤할 내용 영역 선택 · 고정 메뉴 / 스크롤 막대 제외 · Esc 취소";desktop=image;magnifier=new Magnifier(image,bounds);Controls.Add(magnifier);AutoScaleMode=AutoScaleMode.None;FormBorderStyle=FormBorderStyle.None;StartPosition=FormStartPosition.Manual;Bounds=bounds;ShowInTaskbar=false;TopMost=true;Cursor=captureCursor.Cursor;KeyPreview=true;DoubleBuffered=true;SetStyle(ControlStyles.Opaque|ControlStyles.AllPaintingInWmPaint,true);
+  internal SelectionOverlay(Bitmap image,Rectangle bounds,bool scrolling){if(scrolling)hintText="스크롤할 내용 영역 선택 · 고정 메뉴 / 스크롤 막대 제외 · Esc 취소";idleHint=hintText;desktop=image;magnifier=new Magnifier(image,bounds);Controls.Add(magnifier);AutoScaleMode=AutoScaleMode.None;FormBorderStyle=FormBorderStyle.None;StartPosition=FormStartPosition.Manual;Bounds=bounds;ShowInTaskbar=false;TopMost=true;Cursor=captureCursor.Cursor;KeyPreview=true;DoubleBuffered=true;SetStyle(ControlStyles.Opaque|ControlStyles.AllPaintingInWmPaint,true);
    bright=new Bitmap(image.Width,image.Height,PixelFormat.Format32bppPArgb);using(var g=Graphics.FromImage(bright))g.DrawImageUnscaled(image,0,0);dimmed=new Bitmap(image.Width,image.Height,PixelFormat.Format32bppPArgb);using(var g=Graphics.FromImage(dimmed)){g.DrawImageUnscaled(bright,0,0);using(Brush dim=new SolidBrush(Color.FromArgb(64,9,17,31)))g.FillRectangle(dim,new Rectangle(Point.Empty,image.Size));}
    {var local=Screen.FromPoint(Cursor.Position).Bounds;local.Offset(-bounds.X,-bounds.Y);var textSize=TextRenderer.MeasureText(hintText,hintFont);var hintWidth=Math.Min(textSize.Width+28,local.Width-24);hintBounds=new Rectangle(local.Left+(local.Width-hintWidth)/2,local.Top+20,hintWidth,textSize.Height+16);}}
   /// <summary>
@@ -172,7 +176,7 @@ namespace SecretCapture {
    // A click without movement gives a zero-size selection. The overlay stays open and restores the
    // idle hint.
    if(Selected.Width>0&&Selected.Height>0){DialogResult=DialogResult.OK;Close();}
-   else{hintText="드래그하여 영역 선택 · 방향키 1px 조정 · Esc / 오른쪽 클릭 취소";Invalidate(hintBounds);}
+   else{hintText=idleHint;Invalidate(hintBounds);}
   }
   protected override void OnKeyDown(KeyEventArgs e){
    if(e.KeyCode==Keys.Escape){e.Handled=true;DialogResult=DialogResult.Cancel;Close();}

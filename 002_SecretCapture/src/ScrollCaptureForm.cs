@@ -58,6 +58,8 @@ internal sealed class ScrollCaptureForm : Form {
     automatic.Click+=(_,__)=>StartCapture(true); manual.Click+=(_,__)=>StartCapture(false); done.Click+=(_,__)=>Finish(null); cancel.Click+=(_,__)=>{DialogResult=DialogResult.Cancel;Close();}; timer.Tick+=Tick;
     // Size equals ClientSize here because the form has no border.
     var p=Place(area,Size,Screen.FromRectangle(area).Bounds); Location=p.Location;
+    // Pairs with the SuspendLayout in Theme.Apply.
+    ResumeLayout(false);
   }
   protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);using(var pen=new Pen(Theme.Accent,2)) e.Graphics.DrawRectangle(pen,1,1,Width-3,Height-3);}
   protected override void OnShown(EventArgs e){base.OnShown(e);timer.Start();}
