@@ -53,7 +53,7 @@ namespace SecretCapture
 
             tray = new NotifyIcon
             {
-                Text = "시크릿 캡쳐 v2.2.1",
+                Text = Product.Name,
                 Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath),
                 ContextMenuStrip = menu,
                 Visible = true
@@ -79,7 +79,7 @@ namespace SecretCapture
         void ShowScrollHotkeyError()
         {
             MessageBox.Show("Ctrl+Shift+D 스크롤 캡처 단축키를 등록하지 못했습니다. 다른 프로그램에서 사용 중일 수 있습니다.\n오류 코드: " + scrollHotkey.Error + "\n트레이의 ‘스크롤 캡처’ 메뉴는 사용할 수 있습니다.",
-                "시크릿 캡쳐 v2.2.1", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                Product.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
         void ShowHotkeyError()
@@ -89,7 +89,7 @@ namespace SecretCapture
             string reason = hotkey.Error == 1409
                 ? "Ctrl+Shift+S 단축키를 다른 프로그램에서 사용 중입니다.\n해당 프로그램을 종료하거나 단축키를 해제한 뒤 ‘단축키 재등록’을 눌러 주세요."
                 : "Ctrl+Shift+S 전역 단축키를 등록하지 못했습니다. 다른 프로그램에서 사용 중일 수 있습니다.\n오류 코드: " + hotkey.Error;
-            MessageBox.Show(reason, "시크릿 캡쳐 v2.2.1", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(reason, Product.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
         void ShowSettings()
@@ -149,7 +149,7 @@ namespace SecretCapture
                             copied = true;
                         } catch (System.Runtime.InteropServices.ExternalException) {
                             MessageBox.Show("다른 프로그램이 클립보드를 사용하고 있어 복사하지 못했습니다.\n캡처는 미리보기에 보관됩니다. ‘복사’를 다시 눌러 주세요.",
-                                "시크릿 캡쳐 v2.2.1", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                Product.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
                         if (preview != null && !preview.IsDisposed) preview.Close();
                         if (preferences.ShowPreview || !copied) {
@@ -170,7 +170,7 @@ namespace SecretCapture
                 }
             } catch (Exception ex) {
                 MessageBox.Show("화면 캡처를 완료하지 못했습니다.\n\n" + ex.Message,
-                    "시크릿 캡쳐 v2.2.1", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    Product.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
             } finally {
                 if (!shown) {
                     // An exception after the old preview was closed leaves it disposed, hence the
@@ -225,7 +225,7 @@ namespace SecretCapture
                     if (capture != null) try {
                         bool copied = false;
                         try { CaptureImage.Copy(capture); copied = true; }
-                        catch (System.Runtime.InteropServices.ExternalException) { MessageBox.Show("클립보드 복사가 지연되어 미리보기에 보관합니다. ‘복사’를 다시 눌러 주세요.", "시크릿 캡쳐 v2.2.1"); }
+                        catch (System.Runtime.InteropServices.ExternalException) { MessageBox.Show("클립보드 복사가 지연되어 미리보기에 보관합니다. ‘복사’를 다시 눌러 주세요.", Product.Name); }
                         if (preview != null && !preview.IsDisposed) preview.Close();
                         if (preferences.ShowPreview || !copied || scroll.Notice != null) {
                             preview = new PreviewForm(capture, preferences, copied); capture = null; preview.Show(); preview.Activate();
@@ -233,10 +233,10 @@ namespace SecretCapture
                         shown = true;
                     } finally { if (capture != null) capture.Dispose(); }
                     if (scroll.Notice != null)
-                        MessageBox.Show(scroll.Notice, "시크릿 캡쳐 v2.2.1", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show(scroll.Notice, Product.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             } catch (Exception ex) {
-                MessageBox.Show("스크롤 캡처를 완료하지 못했습니다.\n\n" + ex.Message, "시크릿 캡쳐 v2.2.1",
+                MessageBox.Show("스크롤 캡처를 완료하지 못했습니다.\n\n" + ex.Message, Product.Name,
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
             } finally {
                 if (!shown) {

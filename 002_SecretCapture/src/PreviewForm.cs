@@ -69,7 +69,7 @@ namespace SecretCapture
                     status.Text = image.Width + " × " + image.Height + " px\n클립보드에 복사됨";
                 } catch (Exception ex) {
                     MessageBox.Show("클립보드 복사에 실패했습니다. 다시 시도해 주세요.\n" + ex.Message,
-                        "시크릿 캡쳐 v2.2.1");
+                        Product.Name);
                 }
             };
             buttons.Controls.Add(copy);
@@ -95,7 +95,7 @@ namespace SecretCapture
                         // while "shot.bmp" gets a warning and nothing is written.
                         if (extension != ".jpg" && extension != ".jpeg" && extension != ".png") {
                             MessageBox.Show("파일 확장자를 .jpg, .jpeg 또는 .png로 지정해 주세요.",
-                                "시크릿 캡쳐 v2.2.1");
+                                Product.Name);
                             return;
                         }
                         using (Bitmap exported = editor.Canvas.Export())
@@ -107,7 +107,7 @@ namespace SecretCapture
                         catch { /* The image is already saved; keep the convenience setting best-effort. */ }
                     } catch (Exception ex) {
                         MessageBox.Show("이미지를 저장하지 못했습니다.\n" + ex.Message,
-                            "시크릿 캡쳐 v2.2.1", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            Product.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
             };

@@ -32,7 +32,7 @@ namespace SecretCapture
             TableLayoutPanel panel = new TableLayoutPanel {
                 Dock = DockStyle.Fill, Padding = new Padding(28), ColumnCount = 1, RowCount = 7
             };
-            panel.Controls.Add(Theme.Label("시크릿 캡쳐 v2.2.1", 20f, true));
+            panel.Controls.Add(Theme.Label(Product.Name, 20f, true));
             Label subtitle = Theme.Label("필요한 영역만 빠르게 캡처하고 바로 붙여넣으세요.", 10f, false);
             subtitle.ForeColor = Theme.Muted;
             panel.Controls.Add(subtitle);
@@ -61,7 +61,7 @@ namespace SecretCapture
                 } catch (Exception ex) {
                     preferences.ShowPreview = previous;
                     updating = true; show.Checked = previous; updating = false;
-                    MessageBox.Show("설정을 저장하지 못했습니다.\n" + ex.Message, "시크릿 캡쳐 v2.2.1");
+                    MessageBox.Show("설정을 저장하지 못했습니다.\n" + ex.Message, Product.Name);
                 }
             };
             panel.Controls.Add(show);
@@ -76,7 +76,7 @@ namespace SecretCapture
                     // The box is reset by reading Product.AutoStart again, so it shows whatever
                     // state the failed call left behind.
                     updating = true; startup.Checked = Product.AutoStart; updating = false;
-                    MessageBox.Show("자동 실행 설정을 변경하지 못했습니다.\n" + ex.Message, "시크릿 캡쳐 v2.2.1");
+                    MessageBox.Show("자동 실행 설정을 변경하지 못했습니다.\n" + ex.Message, Product.Name);
                 }
             };
             panel.Controls.Add(startup);

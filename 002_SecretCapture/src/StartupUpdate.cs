@@ -102,7 +102,7 @@ internal static class StartupUpdate {
         // Redirects are not followed, so a 3xx response fails the OK status check below; both
         // timeouts are 15 seconds.
         request.AllowAutoRedirect=false; request.Timeout=15000; request.ReadWriteTimeout=15000;
-        request.UserAgent="SecretCapture/2.2.1.0";
+        request.UserAgent="SecretCapture/"+Product.Version;
         // Aborting the request on cancellation unblocks a pending GetResponse or Read.
         using (cancel.Register(request.Abort))
         using (WebResponse rawResponse=request.GetResponse()) {
@@ -134,7 +134,7 @@ internal static class StartupUpdate {
             release=VerifyManifest(memory.ToArray(),UpdateChannel.PublicKey);
         }
         // Returns null when the release is not newer than the running version.
-        if (release.Version<=new Version("2.2.1.0")) return null;
+        if (release.Version<=new Version(Product.Version)) return null;
         string directory=Path.Combine(Path.GetTempPath(),"SecretCapture-update-"+Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(directory);
         string installer=Path.Combine(directory,"Setup.exe");
@@ -167,7 +167,7 @@ internal static class StartupUpdate {
         using (var progress=new UpdateProgressForm()) {
             progress.ShowDialog();
             if (progress.Failure!=null) {
-                MessageBox.Show("자동 업데이트를 완료하지 못했습니다. 기존 버전을 사용합니다.\n다음 실행 때 다시 확인합니다.\n\n"+progress.Failure.Message, "시크릿 캡쳐 v2.2.1", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show("자동 업데이트를 완료하지 못했습니다. 기존 버전을 사용합니다.\n다음 실행 때 다시 확인합니다.\n\n"+progress.Failure.Message, Product.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return false;
             }
             // Cancellation always sets Failure, so a null path here means no newer release.
@@ -177,7 +177,7 @@ internal static class StartupUpdate {
                 var start=new ProcessStartInfo(progress.InstallerPath,"/update "+Process.GetCurrentProcess().Id+" "+(background?"background":"normal"));
                 start.UseShellExecute=false; Process.Start(start); return true;
             } catch (Exception error) {
-                MessageBox.Show("업데이트 설치를 시작하지 못했습니다. 기존 버전을 사용합니다.\n"+error.Message, "시크릿 캡쳐 v2.2.1");
+                MessageBox.Show("업데이트 설치를 시작하지 못했습니다. 기존 버전을 사용합니다.\n"+error.Message, Product.Name);
                 return false;
             }
         }
