@@ -107,10 +107,10 @@ namespace SecretCapture {
       // editor.
       editor.Canvas.Shapes.Add(new Annotation{Tool=DrawingTool.Rectangle,Color=Color.Red,Width=2,Bounds=new RectangleF(45,153,785,102)});
       editor.Canvas.Shapes.Add(new Annotation{Tool=DrawingTool.Ellipse,Color=Color.Blue,Width=2,Bounds=new RectangleF(55,308,400,45)});
-      preview.Show(); Application.DoEvents(); using(var preview_bitmap=new Bitmap(preview.Width,preview.Height)) {
+      preview.Show(); Application.DoEvents(); using(var previewBitmap=new Bitmap(preview.Width,preview.Height)) {
        // Saves a picture of the whole preview window for visual inspection; the check that follows
        // only confirms the shapes survived.
-       preview.DrawToBitmap(preview_bitmap,new Rectangle(Point.Empty,preview_bitmap.Size)); preview_bitmap.Save(Path.Combine(folder,"editor-ui.png"),System.Drawing.Imaging.ImageFormat.Png); }
+       preview.DrawToBitmap(previewBitmap,new Rectangle(Point.Empty,previewBitmap.Size)); previewBitmap.Save(Path.Combine(folder,"editor-ui.png"),System.Drawing.Imaging.ImageFormat.Png); }
       check(editor.Canvas.Shapes.Count==2,"preview editor renders with annotation tools and palette");
      }
     }

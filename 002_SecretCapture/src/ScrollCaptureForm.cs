@@ -47,8 +47,8 @@ internal sealed class ScrollCaptureForm : Form {
   /// clear.
   /// </summary>
   internal static Rectangle Place(Rectangle area,Size size,Rectangle screen){
-    var above=new Rectangle(screen.Left+8,screen.Top+8,size.Width,size.Height); var below=new Rectangle(screen.Left+8,screen.Bottom-size.Height-8,size.Width,size.Height); var right=new Rectangle(screen.Right-size.Width-8,screen.Top+8,size.Width,size.Height); var low=new Rectangle(screen.Right-size.Width-8,screen.Bottom-size.Height-8,size.Width,size.Height);
-    foreach(var candidate in new[]{above,below,right,low}) if(screen.Contains(candidate)&&!candidate.IntersectsWith(Rectangle.Inflate(area,3,3))) return candidate;
+    var topLeft=new Rectangle(screen.Left+8,screen.Top+8,size.Width,size.Height); var bottomLeft=new Rectangle(screen.Left+8,screen.Bottom-size.Height-8,size.Width,size.Height); var topRight=new Rectangle(screen.Right-size.Width-8,screen.Top+8,size.Width,size.Height); var bottomRight=new Rectangle(screen.Right-size.Width-8,screen.Bottom-size.Height-8,size.Width,size.Height);
+    foreach(var candidate in new[]{topLeft,bottomLeft,topRight,bottomRight}) if(screen.Contains(candidate)&&!candidate.IntersectsWith(Rectangle.Inflate(area,3,3))) return candidate;
     throw new InvalidOperationException("캡처 영역 밖에 조작창을 놓을 공간이 필요합니다. 크롬 주소 표시줄과 상단 메뉴를 제외하고 내용 영역만 선택해 주세요.");
   }
   internal ScrollCaptureForm(Rectangle selected,IntPtr window){

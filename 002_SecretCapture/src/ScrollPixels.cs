@@ -46,8 +46,8 @@ namespace SecretCapture {
     // Row y+candidate of this frame is compared with row y of the next, which is where content
     // lands after scrolling up by candidate rows.
     for(int y=ignoredTop;y<Height-candidate-ignoredTop;y+=5) for(int x=4;x<Width-4;x+=stride) {
-     int current=((y+candidate)*Width+x)*3, next5=current+Width*3;
-     int gradient=Math.Abs(pixels[current]-pixels[next5])+Math.Abs(pixels[current+1]-pixels[next5+1])+Math.Abs(pixels[current+2]-pixels[next5+2]);
+     int current=((y+candidate)*Width+x)*3, below=current+Width*3;
+     int gradient=Math.Abs(pixels[current]-pixels[below])+Math.Abs(pixels[current+1]-pixels[below+1])+Math.Abs(pixels[current+2]-pixels[below+2]);
      // Only pixels that differ strongly from the pixel below are scored, so flat background cannot
      // make a wrong shift look perfect.
      if(gradient<36) continue;

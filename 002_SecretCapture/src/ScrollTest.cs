@@ -116,8 +116,8 @@ internal static void Run(string folder) {
 		}
 		// The monitor spans x from −1920 to 0; the 620 by 120 toolbar must land left of zero and
 		// off the selection.
-		Rectangle offset = ScrollCaptureForm.Place(new Rectangle(-1900, 160, 1100, 700), new Size(620, 120), new Rectangle(-1920, 0, 1920, 1080));
-		Check(offset.Left < 0 && !offset.IntersectsWith(new Rectangle(-1900, 160, 1100, 700)), "toolbar outside capture on negative-origin monitor", log);
+		Rectangle toolbar = ScrollCaptureForm.Place(new Rectangle(-1900, 160, 1100, 700), new Size(620, 120), new Rectangle(-1920, 0, 1920, 1080));
+		Check(toolbar.Left < 0 && !toolbar.IntersectsWith(new Rectangle(-1900, 160, 1100, 700)), "toolbar outside capture on negative-origin monitor", log);
 		// A selection filling the monitor leaves no outside room, so Place must throw rather than
 		// cover the capture.
 		bool rejected = false; try { ScrollCaptureForm.Place(new Rectangle(0, 0, 1920, 1080), new Size(620, 120), new Rectangle(0, 0, 1920, 1080)); } catch (InvalidOperationException) { rejected = true; }

@@ -91,10 +91,10 @@ internal static class StartupUpdate {
             string hash=BitConverter.ToString(hasher.ComputeHash(stream)).Replace("-","");
             if (!String.Equals(hash,release.Sha256,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("업데이트 파일이 손상되었습니다.");
         }
-        var product=new Version(FileVersionInfo.GetVersionInfo(file).FileVersion);
+        var fileVersion=new Version(FileVersionInfo.GetVersionInfo(file).FileVersion);
         // Version equality is per component, so a file version of 2.3 does not equal a release of
         // 2.3.0.0.
-        if (product!=release.Version) throw new InvalidDataException("업데이트 파일 버전이 안내와 일치하지 않습니다.");
+        if (fileVersion!=release.Version) throw new InvalidDataException("업데이트 파일 버전이 안내와 일치하지 않습니다.");
     }
 
     internal static void Download(Uri uri, Stream destination, long limit, CancellationToken cancel, Action<long> progress) {
