@@ -123,7 +123,7 @@ namespace SecretCapture {
   protected override void WndProc(ref Message message){const int paint=15;
    if(message.Msg!=paint){base.WndProc(ref message);return;}
    var raw=CreateRectRgn(0,0,0,0);
-   try{var result=GetUpdateRgn(Handle,raw,false);if(result>1)paintDamage=Region.FromHrgn(raw);base.WndProc(ref message);}
+   try{if(GetUpdateRgn(Handle,raw,false)>1)paintDamage=Region.FromHrgn(raw);base.WndProc(ref message);}
    finally{if(paintDamage!=null){paintDamage.Dispose();paintDamage=null;}DeleteObject(raw);}
   }
   protected override void OnPaint(PaintEventArgs e){if(paintDamage==null)Render(e.Graphics,e.ClipRectangle);else RenderDamage(e.Graphics,paintDamage);}

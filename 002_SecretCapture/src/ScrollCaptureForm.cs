@@ -57,7 +57,7 @@ internal sealed class ScrollCaptureForm : Form {
     automatic=Theme.Button("자동 시작",true); automatic.SetBounds(8,30,115,34); manual=Theme.Button("직접 스크롤",false); manual.SetBounds(130,30,150,34); done=Theme.Button("완료",true); done.SetBounds(287,30,95,34); done.Enabled=false; var cancel=Theme.Button("취소 (Esc)",false); cancel.SetBounds(389,30,145,34); Controls.AddRange(new Control[]{automatic,manual,done,cancel});
     automatic.Click+=(_,__)=>StartCapture(true); manual.Click+=(_,__)=>StartCapture(false); done.Click+=(_,__)=>Finish(null); cancel.Click+=(_,__)=>{DialogResult=DialogResult.Cancel;Close();}; timer.Tick+=Tick;
     // Size equals ClientSize here because the form has no border.
-    var p=Place(area,Size,Screen.FromRectangle(area).Bounds); Location=p.Location;
+    Location=Place(area,Size,Screen.FromRectangle(area).Bounds).Location;
     // Pairs with the SuspendLayout in Theme.Apply.
     ResumeLayout(false);
   }

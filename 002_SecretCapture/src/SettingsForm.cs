@@ -40,7 +40,7 @@ namespace SecretCapture
             // ready and red otherwise.
             Label status = Theme.Label((registered ? "Ctrl+Shift+S 영역 캡처 준비" : "Ctrl+Shift+S 연결 필요")
                 + "\n" + (scrollRegistered ? "Ctrl+Shift+D 스크롤 캡처 준비" : "Ctrl+Shift+D 연결 필요"), 11f, true);
-            status.ForeColor = registered && scrollRegistered != false ? Theme.Accent : Color.Firebrick;
+            status.ForeColor = registered && scrollRegistered ? Theme.Accent : Color.Firebrick;
             panel.Controls.Add(status);
 
             // Shared by both checkboxes: it is set while a handler puts a box back after a
@@ -104,7 +104,7 @@ namespace SecretCapture
                 bool scrollNow = scrollReady();
                 status.Text = (registeredNow ? "Ctrl+Shift+S 영역 캡처 준비" : "Ctrl+Shift+S 연결 필요") + "\n"
                     + (scrollNow ? "Ctrl+Shift+D 스크롤 캡처 준비" : "Ctrl+Shift+D 연결 필요");
-                status.ForeColor = registeredNow && scrollNow != false ? Theme.Accent : Color.Firebrick;
+                status.ForeColor = registeredNow && scrollNow ? Theme.Accent : Color.Firebrick;
             };
             buttons.Controls.Add(retryButton);
             Button close = Theme.Button("닫기", false);
