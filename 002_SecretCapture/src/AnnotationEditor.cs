@@ -16,7 +16,7 @@ internal sealed class AnnotationEditor : UserControl {
     internal readonly AnnotationCanvas Canvas;
     private readonly Panel viewport;
     private readonly Label selected;
-    private readonly Button[] swatches = new Button[32];
+    private readonly Button[] swatches = new Button[Palette.Length];
     private readonly Dictionary<DrawingTool, Button> toolButtons = new Dictionary<DrawingTool, Button>();
     /// <summary>
     /// True shows the image at actual size with scrollbars, false fits the canvas to the viewport;

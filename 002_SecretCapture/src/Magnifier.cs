@@ -30,12 +30,12 @@ namespace SecretCapture {
         private const int PopupWidth = 232;
         private const int PopupHeight = 332;
         private const int WS_EX_TRANSPARENT = 0x20;
-        private const int WS_EX_TOOLWINDOW = 0x80;
-        private const int WS_EX_NOACTIVATE = 0x08000000;
+        internal const int WS_EX_TOOLWINDOW = 0x80;
+        internal const int WS_EX_NOACTIVATE = 0x08000000;
         private const int WM_NCHITTEST = 0x84;
-        private const int WM_MOUSEACTIVATE = 0x21;
+        internal const int WM_MOUSEACTIVATE = 0x21;
         private const int HTTRANSPARENT = -1;
-        private const int MA_NOACTIVATE = 3;
+        internal const int MA_NOACTIVATE = 3;
         private readonly Bitmap source;
         private readonly Rectangle desktopBounds;
         /// <summary>

@@ -38,8 +38,8 @@ internal sealed class ScrollCaptureForm : Form {
   internal Bitmap Result { get; private set; } internal string Notice { get; private set; }
 
   protected override bool ShowWithoutActivation => true;
-  protected override CreateParams CreateParams { get { var p=base.CreateParams; p.ExStyle|=0x08000080; return p; } }
-  protected override void WndProc(ref Message m){ if(m.Msg==0x21){m.Result=(IntPtr)3;return;} base.WndProc(ref m);}
+  protected override CreateParams CreateParams { get { var p=base.CreateParams; p.ExStyle|=Magnifier.WS_EX_NOACTIVATE|Magnifier.WS_EX_TOOLWINDOW; return p; } }
+  protected override void WndProc(ref Message m){ if(m.Msg==Magnifier.WM_MOUSEACTIVATE){m.Result=(IntPtr)Magnifier.MA_NOACTIVATE;return;} base.WndProc(ref m);}
   /// <summary>
   /// Tries the screen's top-left, bottom-left, top-right and bottom-right corners, each inset 8 px,
   /// and takes the first that fits on screen without touching the area grown by 3 px. Example:
